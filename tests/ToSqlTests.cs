@@ -1,0 +1,38 @@
+using LANBERO.Data.Repository.Extensions;
+using Microsoft.EntityFrameworkCore;
+using System.Linq;
+using Xunit;
+
+public class Blog
+{
+    public int Id { get; set; }
+    public string Name { get; set; }
+}
+
+public class BlogContext : DbContext
+{
+    public DbSet<Blog> Blogs { get; set; }
+
+    protected override void OnConfiguring(DbContextOptionsBuilder options) =>
+        options.UseSqlServer("Server=localhost;Database=Blogs");
+}
+
+public class ToSqlTests
+{
+    private readonly BlogContext db = new BlogContext();
+
+    [Fact]
+    public void ReturnsSqlFromFromClauseWithCapturedParameters()
+    {
+        int id = 7;
+        string name = "Tea";
+
+        var command = db.Blogs.Where(b => b.Id > id && b.Name == name).ToSql();
+
+        Assert.StartsWith("FROM [Blogs] AS [b]", command.Sql);
+        Assert.Contains("WHERE ([b].[Id] > @__id_0) AND ([b].[Name] = @__name_1)", command.Sql);
+        Assert.Collection(command.Parameters,
+            p => { Assert.Equal("@__id_0", p.ParameterName); Assert.Equal(7, p.Value); },
+            p => { Assert.Equal("@__name_1", p.ParameterName); Assert.Equal("Tea", p.Value); });
+    }
+}
