@@ -22,10 +22,9 @@ namespace LANBERO.Data.Repository.Extensions
             var sqlGenerator = _querySqlGeneratorFactory.Create();
             var command = sqlGenerator.GetCommand(_selectExpression);
             var selectQuery = query.ToQueryString();
-            // Case-sensitive search for the first "FROM"; if a selected column, alias or literal
-            // contains that text earlier, the cut lands there, and if it is absent IndexOf gives
-            // -1 and Substring throws.
-            int index = selectQuery.IndexOf("FROM");
+            // The statement's own FROM starts a line; DECLARE values, column names and the
+            // indented lines of a subquery stand elsewhere.
+            int index = selectQuery.IndexOf("\nFROM", System.StringComparison.Ordinal) + 1;
             string sql = selectQuery.Substring(index);
 
             string parameterString = string.Join(",", command.Parameters.Select(x => 

@@ -35,4 +35,16 @@ public class ToSqlTests
             p => { Assert.Equal("@__id_0", p.ParameterName); Assert.Equal(7, p.Value); },
             p => { Assert.Equal("@__name_1", p.ParameterName); Assert.Equal("Tea", p.Value); });
     }
+
+    [Fact]
+    public void CutsAtTheStatementsOwnFrom()
+    {
+        string name = "Blog FROM me";
+
+        var declared = db.Blogs.Where(b => b.Name != name).ToSql();
+        var subquery = db.Blogs.Select(b => new { b.Id, N = db.Blogs.Count(x => x.Id < b.Id) }).ToSql();
+
+        Assert.StartsWith("FROM [Blogs] AS [b]", declared.Sql);
+        Assert.StartsWith("FROM [Blogs] AS [b]", subquery.Sql);
+    }
 }
