@@ -20,6 +20,9 @@ namespace LANBERO.Data.Repository.Extensions
             var _selectExpression = _relationalCommandCache.Private<SelectExpression>("_selectExpression");
             var _querySqlGeneratorFactory = _relationalCommandCache.Private<IQuerySqlGeneratorFactory>("_querySqlGeneratorFactory");
             var sqlGenerator = _querySqlGeneratorFactory.Create();
+            // Parameter values shape the SQL (lists in IN, null checks, FromSql arguments), as they do for ToQueryString.
+            _selectExpression = _relationalCommandCache.Private<RelationalParameterBasedSqlProcessor>("_relationalParameterBasedSqlProcessor")
+                .Optimize(_selectExpression, _relationalQueryContext.ParameterValues, out _);
             var command = sqlGenerator.GetCommand(_selectExpression);
             var selectQuery = query.ToQueryString();
             // The statement's own FROM starts a line; DECLARE values, column names and the
@@ -31,7 +34,7 @@ namespace LANBERO.Data.Repository.Extensions
             {
                 var typeMapping = x.Private<RelationalTypeMapping>($"<RelationalTypeMapping>k__BackingField");
 
-                return $"@{x.InvariantName} {typeMapping.StoreType}";
+                return $"@{x.InvariantName} {typeMapping?.StoreType}";
             }));
             // Built but not returned.
             string _parameters = string.Join(",", _relationalQueryContext.ParameterValues.Select(x => $"@{x.Key}={x.Value}"));
@@ -40,8 +43,20 @@ namespace LANBERO.Data.Repository.Extensions
             foreach (var p in command.Parameters)
             {
                 // A parameter with no captured value yields a default pair, so the SqlParameter
-                // gets a null value.
+                // would get a null value; SQL Server takes DBNull for it, as for a null captured value.
                 var value = _relationalQueryContext.ParameterValues.FirstOrDefault(x => x.Key == p.InvariantName);
+                value = new KeyValuePair<string, object>(value.Key, value.Value ?? System.DBNull.Value);
+                // FromSql arguments share one composite parameter: a sub-parameter, or the SqlParameter given, each.
+                var subParameters = p.Private<IReadOnlyList<IRelationalParameter>>("<RelationalParameters>k__BackingField");
+                if (subParameters != null)
+                {
+                    for (int i = 0; i < subParameters.Count; i++)
+                    {
+                        var argument = ((object[])value.Value)[i];
+                        parameters.Add(argument as SqlParameter ?? new SqlParameter($"@{subParameters[i].InvariantName}", argument ?? System.DBNull.Value));
+                    }
+                    continue;
+                }
                 parameters.Add(new SqlParameter($"@{p.InvariantName}", value.Value));
             }
 

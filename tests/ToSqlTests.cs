@@ -1,5 +1,7 @@
 using LANBERO.Data.Repository.Extensions;
+using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -46,5 +48,23 @@ public class ToSqlTests
 
         Assert.StartsWith("FROM [Blogs] AS [b]", declared.Sql);
         Assert.StartsWith("FROM [Blogs] AS [b]", subquery.Sql);
+    }
+
+    [Fact]
+    public void TakesParameterValuesIntoTheSql()
+    {
+        var ids = new List<int> { 1, 2 };
+        int id = 3;
+        var given = new SqlParameter("@i", 9);
+
+        var list = db.Blogs.Where(b => ids.Contains(b.Id)).ToSql();
+        var fromSql = db.Blogs.FromSqlRaw("SELECT * FROM Blogs WHERE Id > {0} AND Id < {1}", id, given).Where(b => b.Id != 5).ToSql();
+
+        Assert.Contains("WHERE [b].[Id] IN (1, 2)", list.Sql);
+        Assert.Empty(list.Parameters);
+        Assert.StartsWith("FROM (", fromSql.Sql);
+        Assert.Collection(fromSql.Parameters,
+            p => { Assert.Equal("@p0", p.ParameterName); Assert.Equal(3, p.Value); },
+            p => Assert.Same(given, p));
     }
 }
